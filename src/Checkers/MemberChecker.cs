@@ -29,9 +29,9 @@ public class MemberChecker : ContentBaseChecker,
         Lazy<SyncValueMapperCollection> mappers)
         : base(entityService, UmbracoObjectTypes.MemberType, entityIdCache, mappers)
     {
-        // Replaces the object type set by the base class; the value passed to the base constructor
-        // is MemberType.
-        ObjectType = UmbracoObjectTypes.Stylesheet;
+        // Members are the objects checked; the MemberType passed to the base constructor is the
+        // content type their dependencies point at.
+        ObjectType = UmbracoObjectTypes.Member;
 
         this.memberService = memberService;
         this.groupService = groupService;

@@ -30,7 +30,7 @@ public class SyncUserGroupItemManager : SyncItemManagerEntityBase, ISyncItemMana
             EntityType = EntityType,
             Id = treeItem.Id,
             Name = userGroup.Name,
-            Udi = Udi.Create(UmbConstants.UdiEntityType.UserGroup, userGroup.Alias),
+            Udi = Udi.Create(PeopleEdition.UserGroupEntityType, userGroup.Alias),
         };
     }
 

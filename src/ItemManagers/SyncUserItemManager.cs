@@ -10,7 +10,7 @@ using uSync.Expansions.Core.ItemManagers;
 
 namespace uSync.PeopleEdition.ItemManagers;
 
-[SyncItemManager(UmbConstants.UdiEntityType.User)]
+[SyncItemManager(PeopleEdition.UserEntityType)]
 public class SyncUserItemManager : SyncItemManagerEntityBase, ISyncItemManager
 {
     public SyncUserItemManager(ServiceContext services, ILogger<SyncItemManagerBase> logger) 
@@ -30,7 +30,7 @@ public class SyncUserItemManager : SyncItemManagerEntityBase, ISyncItemManager
                     EntityType = EntityType,
                     Id = treeItem.Id,
                     Name = item.Name,
-                    Udi = Umbraco.Cms.Core.Udi.Create(UmbConstants.UdiEntityType.User, item.Email)
+                    Udi = Umbraco.Cms.Core.Udi.Create(PeopleEdition.UserEntityType, item.Email)
                 };
             }
         }

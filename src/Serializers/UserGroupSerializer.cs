@@ -423,7 +423,7 @@ public class UserGroupSerializer : SyncSerializerBase<IUserGroup>, ISyncSerializ
     /// Sentinel key written when a start node id has no value, so export can tell "no start node"
     /// (this key) apart from "root or below" (Guid.Empty). GetItemId maps it back to 0.
     /// </summary>
-    private static Guid _nullValueGuid = -10.ToGuid();
+    private static Guid _nullValueGuid = (-10).ToGuid();
 
     /// <summary>
     /// Maps a start node id to an exportable key: null gives the sentinel key, zero or negative
