@@ -4,8 +4,10 @@ using Umbraco.Cms.Core;
 using Umbraco.Cms.Core.Composing;
 using Umbraco.Cms.Core.DependencyInjection;
 using Umbraco.Cms.Core.Manifest;
+using Umbraco.Cms.Core.Notifications;
 
 using uSync.Expansions.Core;
+using uSync.PeopleEdition.Handlers;
 
 namespace uSync.PeopleEdition
 {
@@ -28,6 +30,12 @@ namespace uSync.PeopleEdition
             UdiParser.RegisterUdiType(PeopleEdition.UserEntityType, UdiType.StringUdi);
             UdiParser.RegisterUdiType(PeopleEdition.UserGroupEntityType, UdiType.StringUdi);
             UdiParser.RegisterUdiType("protect", UdiType.GuidUdi);
+
+            builder.AddNotificationHandler<UserSavedNotification, UserHandler>()
+                .AddNotificationHandler<UserDeletedNotification, UserHandler>()
+                .AddNotificationHandler<UserGroupDeletedNotification, UserGroupHandler>()
+                .AddNotificationHandler<PublicAccessEntrySavedNotification, PublicAccessHandler>()
+                .AddNotificationHandler<PublicAccessEntryDeletedNotification, PublicAccessHandler>();
 
             builder.AddPeopleEditionAssets();
             return builder;

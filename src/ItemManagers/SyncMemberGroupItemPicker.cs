@@ -33,7 +33,7 @@ public class SyncMemberGroupItemPicker : SyncItemManagerEntityBase, ISyncItemMan
             EntityType = EntityType,
             Id = treeItem.Id,
             Name = item.Name,
-            Udi = Umbraco.Cms.Core.Udi.Create(UmbConstants.UdiEntityType.MemberGroup),
+            Udi = Umbraco.Cms.Core.Udi.Create(UmbConstants.UdiEntityType.MemberGroup, item.Key),
             HasChildren = false
         };
     }
