@@ -17,7 +17,8 @@ namespace Example;
 /// </summary>
 public static class Host
 {
-    public static IServiceProvider Compose(IConfiguration configuration)
+    /// <param name="compose">More composition, run after the composers (tests use it).</param>
+    public static IServiceProvider Compose(IConfiguration configuration, Action<IUmbracoBuilder>? compose = null)
     {
         var services = new ServiceCollection();
         services.AddSingleton(configuration);
@@ -32,6 +33,7 @@ public static class Host
         var builder = new UmbracoBuilder(services, configuration, typeLoader);
         services.AddInMemoryCms();
         builder.AddComposers();
+        compose?.Invoke(builder);
         builder.Build();
         return services.BuildServiceProvider();
     }
