@@ -122,7 +122,6 @@ namespace uSync.BackOffice.SyncHandlers
         where TObject : IEntity
         where TService : IService
     {
-        protected readonly ILogger logger;
         protected readonly IEntityService entityService;
         protected readonly IShortStringHelper shortStringHelper;
         protected readonly SyncFileService syncFileService;
@@ -135,7 +134,6 @@ namespace uSync.BackOffice.SyncHandlers
             IShortStringHelper shortStringHelper, SyncFileService syncFileService, uSyncEventService eventService,
             uSyncConfigService configService, ISyncItemFactory itemFactory)
         {
-            this.logger = logger;
             this.entityService = entityService;
             this.shortStringHelper = shortStringHelper;
             this.syncFileService = syncFileService;

@@ -53,17 +53,13 @@ namespace uSync.Core.Sync
 
 namespace uSync.Expansions.Core.ItemManagers
 {
-    public abstract class SyncItemManagerBase(ILogger<SyncItemManagerBase> logger)
-    {
-        protected readonly ILogger<SyncItemManagerBase> logger = logger;
-    }
+    public abstract class SyncItemManagerBase { }
 
     public abstract class SyncItemManagerEntityBase : SyncItemManagerBase, ISyncItemManager
     {
         protected readonly ServiceContext _services;
 
         protected SyncItemManagerEntityBase(ServiceContext services, ILogger<SyncItemManagerBase> logger)
-            : base(logger)
         {
             _services = services;
             EntityType = GetType().GetCustomAttribute<SyncItemManagerAttribute>()!.EntityType;
