@@ -25,10 +25,11 @@ public class MemberGroupSerializer : SyncSerializerBase<IMemberGroup>
 
     protected override SyncAttempt<IMemberGroup> DeserializeCore(XElement node, SyncSerializerOptions options)
     {
-        // The key from the file is always written onto the group, including one found by name, so
-        // both sites end up sharing a key.
+        // The key and name from the file are always written onto the group, including one found by
+        // name or key, so both sites end up sharing a key and a renamed group takes its new name.
         var group = FindOrCreate(node);
         group.Key = node.GetKey();
+        group.Name = node.GetAlias();
         return SyncAttempt<IMemberGroup>.Succeed(group.Name, group, ChangeType.Import);
     }
 

@@ -138,6 +138,9 @@ namespace uSync.PeopleEdition.Serializers
             if (contentNode == null)
                 return SyncAttempt<PublicAccessEntry>.Fail(node.GetAlias(), ChangeType.Fail, "Cannot find content Item");
 
+            if (loginNode == null || noAccessNode == null)
+                return SyncAttempt<PublicAccessEntry>.Fail(node.GetAlias(), ChangeType.Fail, "Cannot find login or no access page");
+
             var publicAccessEntry = publicAccessService.GetEntryForContent(contentNode);
             if (publicAccessEntry == null)
             {
@@ -148,8 +151,7 @@ namespace uSync.PeopleEdition.Serializers
             }
             else
             {
-                // loginNode and noAccessNode are dereferenced directly on this path, so an
-                // existing entry needs both pages resolved by key.
+                // Both pages were resolved by key above, so an existing entry takes them from the file.
                 publicAccessEntry.LoginNodeId = loginNode.Id;
                 publicAccessEntry.NoAccessNodeId = noAccessNode.Id;
                 publicAccessEntry.ProtectedNodeId = contentNode.Id;

@@ -54,6 +54,14 @@ public class JobTests
 
         Assert.Equal(source.Get<IMemberGroupService>().GetByName("Gold")!.Key,
             target.Get<IMemberGroupService>().GetByName("Gold")!.Key);
+
+        var gold = source.Get<IMemberGroupService>().GetByName("Gold")!;
+        gold.Name = "Platinum";
+        source.Get<IMemberGroupService>().Save(gold);
+        Directory.Delete(folder, true);
+        source.Export<MemberGroupHandler>();
+        target.Import<MemberGroupHandler>(folder);
+        Assert.Equal(["Platinum", "Silver"], target.Get<IMemberGroupService>().GetAll().Select(x => x.Name).Order());
     }
 
     [Fact]
@@ -150,6 +158,7 @@ public class JobTests
         using var site = new TestSite();
         var cat = site.Cms.Members.Single(x => x.Username == "cat");
         var members = site.Get<ISyncDependencyChecker<IMember>>();
+        Assert.Equal(UmbracoObjectTypes.Member, members.ObjectType);
         Assert.Equal([cat.GetUdi(), .. site.Cms.MemberGroups.Select(x => x.GetUdi())],
             members.GetDependencies(cat, DependencyFlags.None).Select(x => x.Udi));
         Assert.Contains(Udi.Create("member-type", cat.ContentType.Key),

@@ -106,6 +106,17 @@ public class RuleTests
 
         var file = Directory.GetFiles(folder).Single();
         var node = XElement.Load(file);
+        var login = node.Element("Info")!.Element("LoginNode")!;
+        var loginKey = login.Attribute("Key")!.Value;
+        login.SetAttributeValue("Key", Guid.NewGuid());
+        node.Save(file);
+        Assert.False(Assert.Single(target.Import<PublicAccessHandler>(folder)).Success);
+        Assert.Equal(target.Cms.Pages.Single(x => x.Name == "Login").Id, entry.LoginNodeId);
+        target.Get<IPublicAccessService>().Delete(entry);
+        Assert.False(Assert.Single(target.Import<PublicAccessHandler>(folder)).Success);
+        Assert.Empty(target.Cms.ProtectEntries);
+
+        login.SetAttributeValue("Key", loginKey);
         node.SetAttributeValue("Key", Guid.NewGuid());
         node.SetAttributeValue("Alias", "Nowhere");
         node.Save(file);
