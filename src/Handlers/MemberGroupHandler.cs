@@ -15,7 +15,7 @@ using uSync.Core;
 
 namespace uSync.PeopleEdition.Handlers;
 
-[SyncHandler("MemberGroupHandler", "MemberGroups", "MemberGroups", 1046,
+[SyncHandler("MemberGroupHandler", "MemberGroups", "MemberGroups", PeopleEdition.Priorites.MemberGroups,
     Icon = "icon-users usync-addon-icon",
     IsTwoPass = false,
     EntityType = "member-group")]

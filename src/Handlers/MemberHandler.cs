@@ -18,7 +18,7 @@ using uSync.Expansions.Core;
 
 namespace uSync.PeopleEdition.Handlers;
 
-[SyncHandler("MemberHandler", "Members", "Members", 1047,
+[SyncHandler("MemberHandler", "Members", "Members", PeopleEdition.Priorites.Members,
     Icon = "icon-user usync-addon-icon",
     IsTwoPass = true,
     EntityType = "member")]

@@ -28,7 +28,7 @@ namespace uSync.PeopleEdition.Handlers;
 /// Handles public access (protect) entries, grouped under members; runs at priority 1048, after the
 /// user group (980) and user (990) handlers.
 /// </summary>
-[SyncHandler("PublicAccessHandler", "PublicAccess", "PublicAccess", 1048,
+[SyncHandler("PublicAccessHandler", "PublicAccess", "PublicAccess", PeopleEdition.Priorites.PublicAccess,
        Icon = "icon-lock usync-addon-icon",
        IsTwoPass = false,
        EntityType = "protect")]

@@ -26,7 +26,7 @@ namespace uSync.PeopleEdition.Handlers;
 /// Two-pass handler for user groups at priority 980, before users (990), so groups exist before
 /// users that reference them are imported.
 /// </summary>
-[SyncHandler("UserGroupHandler", "UserGroups", "UserGroups", 980,
+[SyncHandler("UserGroupHandler", "UserGroups", "UserGroups", PeopleEdition.Priorites.UserGroups,
     Icon = "icon-users usync-addon-icon",
     IsTwoPass = true,
     EntityType = "user-group")]

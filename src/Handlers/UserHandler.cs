@@ -28,7 +28,7 @@ namespace uSync.PeopleEdition.Handlers;
 /// Users handler at priority 990, after user groups (980) so group memberships can resolve on
 /// import.
 /// </summary>
-[SyncHandler("UserHandler", "Users", "Users", 990,
+[SyncHandler("UserHandler", "Users", "Users", PeopleEdition.Priorites.Users,
     Icon = "icon-user-female usync-addon-icon",
     EntityType = "user")]
 public class UserHandler : SyncHandlerBase<IUser, IUserService>,
