@@ -21,7 +21,7 @@ public class SyncMemberGroupItemPicker : SyncItemManagerEntityBase, ISyncItemMan
         var intId = treeItem.Id.TryConvertTo<int>();
         if (!intId.Success) return null;
 
-        if (intId.Result is -1)
+        if (intId.Result is UmbConstants.System.Root)
         {
             return GetRootItem(treeItem);
         }

@@ -93,7 +93,7 @@ public class UserSerializer : SyncSerializerBase<IUser>, ISyncSerializer<IUser>
             return SyncAttempt<IUser>.Fail(node.GetAlias(), ChangeType.ImportFail, "Unable to find or create user");
         }
 
-        if (item.Id == -1)
+        if (item.Id == UmbConstants.Security.SuperUserId)
         {
             return SyncAttempt<IUser>.Fail("Admin", ChangeType.ImportFail, "Admin user is not synced");
         }
