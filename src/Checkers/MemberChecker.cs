@@ -67,7 +67,7 @@ public class MemberChecker : ContentBaseChecker,
             var docTypeUdi = CalcDocTypeDependency(item);
             if (docTypeUdi is not null)
                 dependencies.Add(docTypeUdi);
-        };
+        }
 
         dependencies.AddRange(CalcGroupDependency(item));
 

@@ -125,7 +125,7 @@ public class PublicAccessHandler
         // At the root (-1) every entry is treated as a child, since entries are not kept in the
         // content tree.
         if (parent == UmbConstants.System.Root)
-            return publicAccessService.GetAll().Where(x => x is not null).Select(x => (IEntity)x);
+            return publicAccessService.GetAll().Where(x => x is not null);
 
         return base.GetChildItems(parent);
     }

@@ -177,11 +177,7 @@ namespace uSync.PeopleEdition.Serializers
 
             if (itemKey == Guid.Empty) return null;
 
-            var item = contentService.GetById(itemKey);
-
-            if (item != null) return item;
-
-            return null;
+            return contentService.GetById(itemKey);
         }
 
         private IContent GetNodeFromId(int id)

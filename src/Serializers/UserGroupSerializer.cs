@@ -460,8 +460,7 @@ public class UserGroupSerializer : SyncSerializerBase<IUserGroup>, ISyncSerializ
             var item = entityService.Get(key);
             if (item != null)
             {
-                var result = item.Id;
-                return result;
+                return item.Id;
             }
         }
 
