@@ -64,9 +64,9 @@ public class MemberChecker : ContentBaseChecker,
         // if the content has properties for that doc type.
         if (flags.HasFlag(DependencyFlags.IncludeProperties))
         {
-            var docTypeUdi = CalcDocTypeDependency(item);
-            if (docTypeUdi is not null)
-                dependencies.Add(docTypeUdi);
+            var docTypeDependency = CalcDocTypeDependency(item);
+            if (docTypeDependency is not null)
+                dependencies.Add(docTypeDependency);
         }
 
         dependencies.AddRange(CalcGroupDependency(item));
@@ -80,15 +80,15 @@ public class MemberChecker : ContentBaseChecker,
 
         // Roles come back as names, so each is resolved to a group by name; names with no matching
         // group are skipped.
-        var groups = memberService.GetAllRoles(item.Id);
-        foreach (var group in groups)
+        var roles = memberService.GetAllRoles(item.Id);
+        foreach (var role in roles)
         {
-            var role = groupService.GetByName(group);
-            if (role != null)
+            var group = groupService.GetByName(role);
+            if (group != null)
             {
                 dependencies.Add(new()
                 {
-                    Udi = role.GetUdi(),
+                    Udi = group.GetUdi(),
                     Order = DependencyOrders.MemberTypes + 20
                 });
             }

@@ -168,22 +168,22 @@ public class MemberSerializer : ContentSerializerBase<IMember>
         {
             var email = info.Element("Email").ValueOrDefault(string.Empty);
             var username = info.Element("Username").ValueOrDefault(string.Empty);
-            var alias = username;
+            var name = username;
             // NodeName/@Default becomes the member name when present, and the username is used
             // otherwise.
             if (info.Element("NodeName") != null)
-                alias = info.Element("NodeName").Attribute("Default").ValueOrDefault(username);
+                name = info.Element("NodeName").Attribute("Default").ValueOrDefault(username);
 
             var memberType = info.Element("MemberType").ValueOrDefault(string.Empty);
 
             // All four values must be non-blank, because a member cannot be created without email,
             // name, username and type.
             if (!string.IsNullOrWhiteSpace(email) &&
-                !string.IsNullOrWhiteSpace(alias) &&
+                !string.IsNullOrWhiteSpace(name) &&
                 !string.IsNullOrWhiteSpace(username) &&
                 !string.IsNullOrWhiteSpace(memberType))
             {
-                return Attempt.Succeed(memberService.CreateMember(username, email, alias, memberType));
+                return Attempt.Succeed(memberService.CreateMember(username, email, name, memberType));
             }
         }
         return Attempt.Fail<IMember?>();

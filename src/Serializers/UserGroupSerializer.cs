@@ -67,7 +67,7 @@ public class UserGroupSerializer : SyncSerializerBase<IUserGroup>, ISyncSerializ
     /// </summary>
     public override SyncAttempt<IUserGroup> DeserializeSecondPass(IUserGroup item, XElement node, SyncSerializerOptions options)
     {
-        DeserializeGroups(item, node);
+        DeserializeSections(item, node);
         DeserializeAssignedPermissions(item, node);
         DeserializeLanguagePermissions(item, node);
         // Saved before calling base, so permission and language changes set through reflection are
@@ -115,7 +115,7 @@ public class UserGroupSerializer : SyncSerializerBase<IUserGroup>, ISyncSerializ
     }
 
 
-    private void DeserializeGroups(IUserGroup item, XElement node)
+    private void DeserializeSections(IUserGroup item, XElement node)
     {
         var info = node.Element("Info");
         if (info == null) return;
